@@ -1,12 +1,26 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace EyeVisionDLL.Tests
 {
-    public class EyeVisionDLLTests
+    public class EyeVisionDLLTests : IDisposable
     {
+        static readonly string runtime_dll = Path.Combine(AppContext.BaseDirectory, "EyeVisionRuntime.dll");
+        readonly string dir = Directory.CreateTempSubdirectory("eyevision").FullName;
         readonly int port = free_port();
+        Process runtime;
+
+        public void Dispose()
+        {
+            runtime?.Kill();
+            Directory.Delete(dir, true);
+        }
 
         static int free_port()
         {
@@ -15,6 +29,24 @@ namespace EyeVisionDLL.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        // writes the panel and a request for four LEDs over two rows, returns the request's path
+        string write_files(string panel)
+        {
+            File.WriteAllText(Path.Combine(dir, "panel.txt"), panel);
+            File.WriteAllText(Path.Combine(dir, "led_check.xml"), "<LEDCheck><LED X='1' Y='1' Color='Green'/>"
+                + "<LED X='2' Y='1' Color='Red'/><LED X='1' Y='2' Color='Blue'/><LED X='2' Y='2' Color='Red'/></LEDCheck>");
+            return Path.Combine(dir, "led_check.xml");
+        }
+
+        eyeVisionDLL start_runtime()
+        {
+            runtime = Process.Start("dotnet", new[] { runtime_dll, port.ToString(), Path.Combine(dir, "panel.txt") });
+            eyeVisionDLL eye = new eyeVisionDLL("127.0.0.1", port);
+            for (int i = 0; i < 100 && !eye.eyeVision_connect(); i++) Thread.Sleep(100);
+            eye.eyeVision_disconnect();
+            return eye;
         }
 
         [Fact]
@@ -30,6 +62,43 @@ namespace EyeVisionDLL.Tests
             listener.Stop();
 
             Assert.False(new eyeVisionDLL("127.0.0.1", free_port()).eyeVision_connect());
+        }
+
+        [Fact]
+        public void inspection_where_every_led_passes()
+        {
+            string request = write_files("1 1 Green\n2 1 Red\n1 2 Blue\n2 2 Red\n");
+            eyeVisionDLL eye = start_runtime();
+            Assert.True(eye.eyeVision_pruefung_xml(request));
+            Assert.True(eye.get_erg_all());
+            Assert.Contains("<TotalResult Value=\"0\"", eye.get_raw_antwort());
+        }
+
+        [Fact]
+        public void inspection_with_wrong_colour_and_dark_led()
+        {
+            int x = 0, y = 0;
+            Color color = Color.Empty;
+            bool result = true;
+            string request = write_files("1 1 Green\n2 1 Yellow\n1 2 Blue\n");
+            eyeVisionDLL eye = start_runtime();
+            Assert.False(eye.get_led_matrix_size(ref x, ref y));
+
+            Assert.True(eye.eyeVision_pruefung_xml(request));
+            Assert.False(eye.get_erg_all());
+            Assert.Equal(4, eye.get_led_count());
+            var expected = new[] { (1, 1, "Green", true), (2, 1, "Yellow", false), (1, 2, "Blue", true), (2, 2, "Black", false) };
+            for (int i = 0; i < 4; i++)
+            {
+                Assert.True(eye.get_erg(i, ref x, ref y, ref color, ref result));
+                Assert.Equal(expected[i], (x, y, color.Name, result));
+            }
+            Assert.False(eye.get_erg(4, ref x, ref y, ref color, ref result));
+            Assert.True(eye.get_led_result(2, 1, ref color, ref result));
+            Assert.Equal(("Yellow", false), (color.Name, result));
+            Assert.False(eye.get_led_result(3, 1, ref color, ref result));
+            Assert.True(eye.get_led_matrix_size(ref x, ref y));
+            Assert.Equal((2, 2), (x, y));
         }
     }
 }
