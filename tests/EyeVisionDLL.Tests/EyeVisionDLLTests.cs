@@ -7,6 +7,9 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
+// the runtime start test changes HOME, which the library reads
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EyeVisionDLL.Tests
 {
     public class EyeVisionDLLTests : IDisposable
@@ -99,6 +102,34 @@ namespace EyeVisionDLL.Tests
             Assert.False(eye.get_led_result(3, 1, ref color, ref result));
             Assert.True(eye.get_led_matrix_size(ref x, ref y));
             Assert.Equal((2, 2), (x, y));
+        }
+
+        [Fact]
+        [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+        public void inspection_starts_runtime_from_eye_runtime_txt()
+        {
+            string request = write_files("1 1 Green\n2 1 Red\n1 2 Blue\n2 2 Red\n");
+            string launcher = Path.Combine(dir, "start_runtime.sh"), pid_file = Path.Combine(dir, "runtime.pid");
+            File.WriteAllText(launcher, $"#!/bin/sh\ndotnet '{runtime_dll}' {port} '{dir}/panel.txt' >/dev/null 2>&1 &\necho $! > '{pid_file}'\n");
+            File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            string eye_runtime = Directory.CreateDirectory(Path.Combine(dir, "Documents")).FullName + "/eye_runtime.txt";
+            string home = Environment.GetEnvironmentVariable("HOME");
+            Environment.SetEnvironmentVariable("HOME", dir);
+            try
+            {
+                eyeVisionDLL eye = new eyeVisionDLL("127.0.0.1", port);
+                File.WriteAllText(eye_runtime, "/bin/true\n");
+                Assert.False(eye.eyeVision_pruefung_xml(request));
+
+                File.WriteAllText(eye_runtime, launcher + "\n");
+                Assert.True(eye.eyeVision_pruefung_xml(request));
+                Assert.Equal(4, eye.get_led_count());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOME", home);
+                if (File.Exists(pid_file)) runtime = Process.GetProcessById(int.Parse(File.ReadAllText(pid_file)));
+            }
         }
     }
 }

@@ -171,7 +171,7 @@ namespace EyeVisionDLL
         void restart_runtime()
         {
             string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            if (path != "") path += @"\eye_runtime.txt";
+            if (path != "") path = Path.Combine(path, "eye_runtime.txt");
             string[] line = System.IO.File.ReadAllLines(path);
             string temp = line[0];
             Process.Start(temp);
