@@ -34,8 +34,9 @@ namespace EyeVisionDLL.Tests
             return port;
         }
 
-        // writes the panel and a request for four LEDs over two rows, returns the request's path
-        string write_files(string panel)
+        // writes the panel (by default one where every LED passes) and a request for four LEDs over two rows,
+        // returns the request's path
+        string write_files(string panel = "1 1 Green\n2 1 Red\n1 2 Blue\n2 2 Red\n")
         {
             File.WriteAllText(Path.Combine(dir, "panel.txt"), panel);
             File.WriteAllText(Path.Combine(dir, "led_check.xml"), "<LEDCheck><LED X='1' Y='1' Color='Green'/>"
@@ -70,7 +71,7 @@ namespace EyeVisionDLL.Tests
         [Fact]
         public void inspection_where_every_led_passes()
         {
-            string request = write_files("1 1 Green\n2 1 Red\n1 2 Blue\n2 2 Red\n");
+            string request = write_files();
             eyeVisionDLL eye = start_runtime();
             Assert.True(eye.eyeVision_pruefung_xml(request));
             Assert.True(eye.get_erg_all());
@@ -108,7 +109,7 @@ namespace EyeVisionDLL.Tests
         [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
         public void inspection_starts_runtime_from_eye_runtime_txt()
         {
-            string request = write_files("1 1 Green\n2 1 Red\n1 2 Blue\n2 2 Red\n");
+            string request = write_files();
             string launcher = Path.Combine(dir, "start_runtime.sh"), pid_file = Path.Combine(dir, "runtime.pid");
             File.WriteAllText(launcher, $"#!/bin/sh\ndotnet '{runtime_dll}' {port} '{dir}/panel.txt' >/dev/null 2>&1 &\necho $! > '{pid_file}'\n");
             File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserExecute);
