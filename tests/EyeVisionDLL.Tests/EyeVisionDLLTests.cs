@@ -4,7 +4,9 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // the runtime start test changes HOME, which the library reads
@@ -75,7 +77,27 @@ namespace EyeVisionDLL.Tests
             eyeVisionDLL eye = start_runtime();
             Assert.True(eye.eyeVision_pruefung_xml(request));
             Assert.True(eye.get_erg_all());
-            Assert.Contains("<TotalResult Value=\"0\"", eye.get_raw_antwort());
+            string answer = eye.get_raw_antwort();
+            Assert.Contains("<TotalResult Value=\"0\"", answer);
+
+            // the same answer in two parts, then no answer at all
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            eye = new eyeVisionDLL("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            Task<bool> inspection = Task.Run(() => eye.eyeVision_pruefung_xml(request));
+            using (Socket server = listener.AcceptSocket())
+            {
+                server.Receive(new byte[1024]);
+                server.Send(Encoding.ASCII.GetBytes(answer.Substring(0, answer.Length / 2)));
+                Thread.Sleep(200);
+                server.Send(Encoding.ASCII.GetBytes(answer.Substring(answer.Length / 2)));
+            }
+            Assert.True(inspection.Result);
+            Assert.Equal(4, eye.get_led_count());
+            inspection = Task.Run(() => eye.eyeVision_pruefung_xml(request));
+            listener.AcceptSocket().Close();
+            Assert.False(inspection.Result);
+            listener.Stop();
         }
 
         [Fact]

@@ -112,19 +112,38 @@ namespace EyeVisionDLL
                 sock.ReceiveTimeout = 10000;
                 try
                 {
-                    nBytes = sock.Receive(rcvBytes, rcvBytes.Length, SocketFlags.None);
+                    do
+                    {
+                        nBytes = sock.Receive(rcvBytes, rcvBytes.Length, SocketFlags.None);
+                        str += Encoding.ASCII.GetString(rcvBytes, 0, nBytes);
+                    }
+                    while (nBytes > 0 && !antwort_vollstaendig(str));
                 }
                 catch
                 {
                     return "timeout";
                 }
-                str += Encoding.ASCII.GetString(rcvBytes, 0, nBytes);
                 return str;
             }
             else
             {
                 verbindung = false;
                 return "error - Keine Verbindung";
+            }
+        }
+
+        // the answer may come in several parts: it is whole once it reads as a complete XML document
+        bool antwort_vollstaendig(string antwort)
+        {
+            try
+            {
+                XmlReader reader = XmlReader.Create(new StringReader(antwort));
+                while (reader.Read()) ;
+                return true;
+            }
+            catch (XmlException)
+            {
+                return false;
             }
         }
 
@@ -195,11 +214,20 @@ namespace EyeVisionDLL
             string s = System.IO.File.ReadAllText(@filename);
             antwort = SocketSendReceive(s);
 
-            get_glbal_ergerbnis(antwort);
-            einzel_ergebnisse(antwort);
+            bool gelesen = true;
+            try
+            {
+                get_glbal_ergerbnis(antwort);
+                einzel_ergebnisse(antwort);
+            }
+            catch (XmlException)
+            {
+                // no answer or an error text instead of XML
+                gelesen = false;
+            }
 
             eyeVision_disconnect();
-            return true;
+            return gelesen;
         }
 
         public bool get_erg_all()
