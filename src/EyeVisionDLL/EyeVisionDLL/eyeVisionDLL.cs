@@ -147,7 +147,7 @@ namespace EyeVisionDLL
             }
         }
 
-        private bool get_glbal_ergerbnis(string antwort)
+        private bool get_global_ergebnis(string antwort)
         {
             erg_all = false;
             XmlReader reader = XmlReader.Create(new StringReader(antwort));
@@ -217,7 +217,7 @@ namespace EyeVisionDLL
             bool gelesen = true;
             try
             {
-                get_glbal_ergerbnis(antwort);
+                get_global_ergebnis(antwort);
                 einzel_ergebnisse(antwort);
             }
             catch (XmlException)
