@@ -151,7 +151,7 @@ namespace EyeVisionDLL
         {
             erg_all = false;
             XmlReader reader = XmlReader.Create(new StringReader(antwort));
-            bool ret = reader.ReadToFollowing("TotalResult");
+            reader.ReadToFollowing("TotalResult");
             reader.MoveToFirstAttribute();
             if (reader.Value == "0")
             {
@@ -170,8 +170,6 @@ namespace EyeVisionDLL
                 leds led = new leds();
 
                 reader.MoveToFirstAttribute();
-                string name = reader.LocalName;
-                string value = reader.Value;
                 if (reader.GetAttribute(12) == "-1") led.result = false; else led.result = true;
                 led.pos_x = Convert.ToInt16(reader.GetAttribute(0));
                 led.pos_y = Convert.ToInt16(reader.GetAttribute(1));
